@@ -87,10 +87,10 @@ namespace Serial_project.Models
 
                 if (headerPosition < 0)
                 {
-                    // If there is no header anywhere, all buffered bytes are dropped. That
-                    // includes a trailing 0x55 that could have started a header split across two
-                    // reads.
-                    _bufferPosition = 0;
+                    // If there is no header anywhere, the buffered bytes are dropped, all but a
+                    // trailing 0x55 that could have started a header split across two reads.
+                    _buffer[0] = _buffer[_bufferPosition - 1];
+                    _bufferPosition = _buffer[0] == 0x55 ? 1 : 0;
                     return;
                 }
 
