@@ -72,14 +72,13 @@ namespace Serial_project.Models
 
                 try
                 {
-                    _serialPort.Close();
                     _serialPort.DiscardInBuffer();
                     _serialPort.DiscardOutBuffer();
+                    _serialPort.Close();
                 }
                 catch (Exception ex)
                 {
-                    // Errors whose message mentions "closed" are not reported. The discard calls
-                    // come after Close and can fail on a closed port.
+                    // Errors whose message mentions "closed" are not reported.
                     if (!ex.Message.Contains("closed"))
                     {
                         ErrorOccurred?.Invoke(this, $"Error disconnecting: {ex.Message}");
