@@ -87,6 +87,7 @@ namespace Serial_project.Tests
                 finally
                 {
                     device.Kill();
+                    File.Delete(path);
                 }
             }
         }
