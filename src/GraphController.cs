@@ -121,8 +121,25 @@ namespace Serial_project.Models
                 if (!foundCompletePacket || packetEndPosition > _bufferPosition)
                 {
                     // The packet is not complete yet, so the header is kept and the loop waits for
-                    // more bytes.
-                    break;
+                    // more bytes. But an end marker off the 4-byte grid with a header right after it
+                    // means bytes were lost: that broken packet is dropped and parsing goes on from
+                    // the header after it.
+                    int nextHeader = -1;
+                    for (int i = 2; i <= _bufferPosition - 4; i++)
+                    {
+                        if (BitConverter.ToUInt16(_buffer, i) == EndMarker && BitConverter.ToUInt16(_buffer, i + 2) == HeaderMarker)
+                        {
+                            nextHeader = i + 2;
+                            break;
+                        }
+                    }
+                    if (nextHeader < 0)
+                    {
+                        break;
+                    }
+                    Array.Copy(_buffer, nextHeader, _buffer, 0, _bufferPosition - nextHeader);
+                    _bufferPosition -= nextHeader;
+                    continue;
                 }
 
                 byte[] packet = new byte[packetEndPosition];

@@ -45,6 +45,10 @@ namespace Serial_project.Tests
                 Assert.Equal(expected[i], new[] { points[0].Y, points[1].Y });
             }
 
+            // A byte lost from one frame must not stall the frames after it.
+            _controller.ProcessData(Frame(7f, 8f, 9f).Where((b, i) => i != 3).Concat(Frame(4f, 5f, 6f)).ToArray());
+            Assert.Equal(3, _pane.CurveList[0].Points.Count);
+
             _controller.ProcessData(Frame(Enumerable.Range(1, 10).Select(v => (float)v).ToArray()));
             Assert.Equal(8, _pane.CurveList.Count);
         }
