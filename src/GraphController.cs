@@ -182,11 +182,7 @@ namespace Serial_project.Models
                     break;
                 }
 
-                byte[] floatBytes = new byte[4];
-                Array.Copy(packet, valueOffset, floatBytes, 0, 4);
-
-                float floatValue = BitConverter.ToSingle(floatBytes, 0);
-                values.Add(floatValue);
+                values.Add(BitConverter.ToSingle(packet, valueOffset));
             }
 
             if (values.Count > 0)
@@ -274,11 +270,10 @@ namespace Serial_project.Models
             // Nothing is drawn until the first channel has a point.
             if (_dataLines.Count == 0 || _dataLines[0].Count == 0) return;
 
-            double time = _time;
-            double startTime = Math.Max(0, time - 5.0);
+            double startTime = Math.Max(0, _time - 5.0);
 
             _pane.XAxis.Scale.Min = startTime;
-            _pane.XAxis.Scale.Max = time;
+            _pane.XAxis.Scale.Max = _time;
 
             if (_autoScaleY)
             {
